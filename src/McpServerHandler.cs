@@ -53,10 +53,10 @@ public sealed class McpServerHandler
             return ErrorResponse(null, -32600, "Invalid JSON-RPC request object.");
 
         var id = request["id"]?.DeepClone();
-        var method = request["method"]?.GetValue<string>() ?? string.Empty;
 
         try
         {
+            var method = request["method"]?.GetValue<string>() ?? string.Empty;
             switch (method)
             {
                 case "initialize":
@@ -70,7 +70,7 @@ public sealed class McpServerHandler
                     return HandleToolCall(id, @params);
 
                 default:
-                    return ErrorResponse(id, -32601, "Method not found: " + method);
+                    return request.ContainsKey("id") ? ErrorResponse(id, -32601, "Method not found: " + method) : string.Empty;
             }
         }
         catch (Exception ex)
@@ -288,7 +288,7 @@ public sealed class McpServerHandler
         while ((line = await Console.In.ReadLineAsync()) != null)
         {
             if (string.IsNullOrWhiteSpace(line)) continue;
-            Console.WriteLine(handler.HandleJsonLine(line));
+            if (handler.HandleJsonLine(line) is { Length: > 0 } response) Console.WriteLine(response);
             await Console.Out.FlushAsync();
         }
         return 0;

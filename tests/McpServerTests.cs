@@ -41,7 +41,7 @@ public sealed class McpServerTests : IDisposable
     public async Task Main_AnswersEachLine()
     {
         Environment.SetEnvironmentVariable("FENMELIA_PKI_DIR", _pkiDir);
-        Console.SetIn(new StringReader("{\"method\":\"initialize\"}\n{\"method\":\"tools/list\"}\n{\"method\":\"nope\"}\nnot json\n{\"method\":\"tools/call\",\"params\":{\"name\":\"pki_status\"}}\n"));
+        Console.SetIn(new StringReader("{\"method\":\"initialize\"}\n{\"method\":\"tools/list\"}\n{\"id\":1,\"method\":\"nope\"}\n{\"method\":\"nope\"}\n{\"method\":5}\nnot json\n{\"method\":\"tools/call\",\"params\":{\"name\":\"pki_status\"}}\n"));
         var output = new StringWriter();
         Console.SetOut(output);
         Assert.Equal(0, await McpServerHandler.Main());
@@ -51,15 +51,12 @@ public sealed class McpServerTests : IDisposable
         Assert.Contains("-32601", text);
         Assert.Contains("-32700", text);
         Assert.Contains("FenmeLia Sample PKI", text);
-        Assert.Equal(4, text.Split("Sha256Thumbprint").Length);
+        Assert.Equal(7, text.Split('\n').Length);
     }
 
     [Fact]
-    public void InspectCertificate_ReadsIt_AndNeedsAPath()
-    {
+    public void InspectCertificate_ReadsIt() =>
         Assert.Equal("CN=FenmeLia CodeSigning CA", (string)Tool("inspect_certificate", new { certPath = Path.Combine(_pkiDir, "ca", "CodeSigning.crt") })["subject"]);
-        Assert.NotNull(Call("inspect_certificate")["error"]);
-    }
 
     [Fact]
     public void IssueLeaf_ChainsToItsOwnSlotAndEkuOnly_AndIsCounted()

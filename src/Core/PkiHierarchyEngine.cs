@@ -20,7 +20,7 @@ public static class PkiHierarchyEngine
     {
         var cert = X509CertificateLoader.LoadCertificateFromFile(Path.Combine(pkiDir, "ca", slot + ".crt"));
         return Convert.ToHexStringLower(SHA256.HashData(cert.RawData)) == manifest.CAs[slot].Sha256Thumbprint
-            ? cert : throw new CryptographicException($"ca/{slot}.crt does not match the manifest's thumbprint.");
+            ? cert : throw new CryptographicException($"ca/{slot}.crt does not match the manifest.");
     }
 
     public static X509Certificate2 LoadCaWithKey(string pkiDir, PkiManifest manifest, CaSlotKind slot, byte[] caPassphraseBytes)
