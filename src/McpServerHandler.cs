@@ -66,8 +66,7 @@ public sealed class McpServerHandler
                     return OkResponse(id, new { tools = GetToolDefinitions() });
 
                 case "tools/call":
-                    var @params = request["params"] as JsonObject;
-                    return HandleToolCall(id, @params);
+                    return HandleToolCall(id, request["params"] as JsonObject);
 
                 default:
                     return request.ContainsKey("id") ? ErrorResponse(id, -32601, "Method not found: " + method) : string.Empty;
